@@ -24,7 +24,10 @@ EnvMan.instance = new EnvMan();
 ZoneSystem.instance = new ZoneSystem();
 ZRoutedRpc.instance = new ZRoutedRpc();
 ZRoutedRpc.instance.Delivered += (peer, method, parameters) =>
-    Console.WriteLine($"{method} to {ZNet.instance.GetPeer(peer)?.m_playerName ?? peer.ToString()}: {parameters.Last()}");
+{
+    // A call to a peer that has gone reaches no one.
+    if (ZNet.instance.GetPeer(peer) is ZNetPeer to) Console.WriteLine($"{method} to {to.m_playerName}: {parameters.Last()}");
+};
 Console.WriteLine($"Dedicated server \"{Arg("-name")}\" on port {Arg("-port") ?? "2456"}, world {ZNet.World.m_name}"
     + (args.Contains("-crossplay") ? ", crossplay" : ""));
 
