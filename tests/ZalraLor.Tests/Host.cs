@@ -29,7 +29,7 @@ internal sealed class Host : IDisposable
 
     private readonly List<(long Peer, string Text)> shown = new List<(long, string)>();
     private readonly HttpListener listener = new HttpListener();
-    private readonly List<(string Path, JsonNode Body)> received = new List<(string, JsonNode)>();
+    private readonly List<(string Path, JsonNode Body, float At)> received = new List<(string, JsonNode, float)>();
 
     /// <summary>The receiver's answer to each request: status and body.</summary>
     public Func<string, JsonNode, (int Status, string Body)> Reply = (path, body) =>
@@ -73,9 +73,12 @@ internal sealed class Host : IDisposable
         get { lock (shown) return shown.ToList(); }
     }
 
-    public List<JsonNode> Received(string what)
+    public List<JsonNode> Received(string what) => ReceivedAt(what).Select(r => r.Body).ToList();
+
+    /// <summary>What reached /api/mod/WHAT, with the mod's clock when it arrived.</summary>
+    public List<(JsonNode Body, float At)> ReceivedAt(string what)
     {
-        lock (received) return received.Where(r => r.Path == "/api/mod/" + what).Select(r => r.Body).ToList();
+        lock (received) return received.Where(r => r.Path == "/api/mod/" + what).Select(r => (r.Body, r.At)).ToList();
     }
 
     /// <summary>Every chat line and event sent in reports so far, as "event or category|sender|text".</summary>
@@ -103,12 +106,12 @@ internal sealed class Host : IDisposable
     public void Die(ZNetPeer peer) =>
         ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid, ZRoutedRpc.Pack(peer.m_uid, peer.m_characterID, "OnDeath"));
 
-    /// <summary>Frames of a tenth of a second, for this long on the mod's clock.</summary>
-    public void Run(float seconds)
+    /// <summary>Frames of a tenth of a second (or of step), for this long on the mod's clock.</summary>
+    public void Run(float seconds, float step = 0.1f)
     {
         for (float end = clock + seconds; clock < end;)
         {
-            clock += 0.1f;
+            clock += step;
             Chainloader.Frame(clock);
             Thread.Sleep(1);
         }
@@ -141,7 +144,7 @@ internal sealed class Host : IDisposable
             string path = context.Request.Url.AbsolutePath;
             JsonNode body = JsonNode.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
             var (status, reply) = Reply(path, body);
-            lock (received) received.Add((path, body));
+            lock (received) received.Add((path, body, clock));
             byte[] bytes = Encoding.UTF8.GetBytes(reply);
             context.Response.StatusCode = status;
             context.Response.OutputStream.Write(bytes);
