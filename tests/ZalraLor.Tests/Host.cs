@@ -35,6 +35,12 @@ internal sealed class Host : IDisposable
     public Func<string, JsonNode, (int Status, string Body)> Reply = (path, body) =>
         path.EndsWith("/commands") ? (200, "{\"commands\":[]}") : (200, "{\"pollSeconds\":3}");
 
+    static Host()
+    {
+        // The mod's sends, the receiver and the frames all want threads at once; none waits for one.
+        ThreadPool.SetMinThreads(32, 32);
+    }
+
     public Host(string settings = "Key = fgs_rk_test")
     {
         Folder = Path.Combine(Path.GetTempPath(), "zalralor-" + Guid.NewGuid().ToString("N"));

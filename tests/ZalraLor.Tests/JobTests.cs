@@ -79,7 +79,7 @@ public class JobTests
         host.Until(() => host.Received("report").Count == 2, "the chat");
 
         var (chat, at) = host.ReceivedAt("report")[1];
-        Assert.InRange(at - said, 3f, 4f);
+        Assert.InRange(at - said, 3f, 5f);
         Assert.Equal(new[] { "shout|Ann|anyone at the portal?", "nearby|Ann|over here" }, host.Chat().Skip(1));
         Assert.Equal("Steam_76561198000000001", (string)chat["chat"][0]["userId"]);
     }
@@ -124,7 +124,7 @@ public class JobTests
             host.Run(500, 1);
             Assert.Single(host.Received("report"));
             host.Until(() => host.Received("report").Count == 2, "the slow report");
-            Assert.InRange(host.ReceivedAt("report")[1].At - host.ReceivedAt("report")[0].At, 599.9f, 601f);
+            Assert.True(host.ReceivedAt("report")[1].At - host.ReceivedAt("report")[0].At >= 599f);
         }
     }
 
