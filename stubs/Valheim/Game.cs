@@ -239,6 +239,15 @@ public class ZRoutedRpc
         new RoutedRPCData().Deserialize(pkg);
     }
 
+    /// <summary>A client's chat line as it reaches the server: nearby lines as "Say", the rest as "ChatMessage".</summary>
+    public static ZPackage PackChat(ZNetPeer sender, Talker.Type type, string text)
+    {
+        var user = new UserInfo { Name = sender.m_playerName, UserId = sender.m_socket.GetHostName() };
+        return type == Talker.Type.Normal
+            ? Pack(sender.m_uid, ZDOID.None, "Say", (int)type, user, text)
+            : Pack(sender.m_uid, ZDOID.None, "ChatMessage", new Vector3(), (int)type, user, text);
+    }
+
     /// <summary>A client's routed call to everyone, packed as it reaches the server.</summary>
     public static ZPackage Pack(long senderPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using BepInEx.Bootstrap;
-using UnityEngine;
 using ZalraLor;
 
 const string Usage = "Usage: join NAME ID · leave NAME · shout NAME TEXT · say NAME TEXT · whisper NAME TEXT · die NAME · key TEXT · quit";
@@ -82,14 +81,9 @@ bool Handle(string line)
             ZNet.instance.m_peers.Remove(peer);
             Console.WriteLine($"{peer.m_playerName} disconnected");
             break;
-        case "shout" or "whisper" when peer != null && text != "":
-            var type = verb == "shout" ? Talker.Type.Shout : Talker.Type.Whisper;
-            ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid,
-                ZRoutedRpc.Pack(peer.m_uid, ZDOID.None, "ChatMessage", new Vector3(), (int)type, User(peer), text));
-            break;
-        case "say" when peer != null && text != "":
-            ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid,
-                ZRoutedRpc.Pack(peer.m_uid, ZDOID.None, "Say", (int)Talker.Type.Normal, User(peer), text));
+        case "shout" or "say" or "whisper" when peer != null && text != "":
+            var type = verb == "shout" ? Talker.Type.Shout : verb == "say" ? Talker.Type.Normal : Talker.Type.Whisper;
+            ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid, ZRoutedRpc.PackChat(peer, type, text));
             break;
         case "die" when peer != null:
             ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid, ZRoutedRpc.Pack(peer.m_uid, peer.m_characterID, "OnDeath"));
@@ -103,5 +97,3 @@ bool Handle(string line)
     }
     return true;
 }
-
-static UserInfo User(ZNetPeer peer) => new UserInfo { Name = peer.m_playerName, UserId = peer.m_socket.GetHostName() };

@@ -88,7 +88,7 @@ internal sealed class Host : IDisposable
     }
 
     /// <summary>Every chat line and event sent in reports so far, as "event or category|sender|text".</summary>
-    public List<string> Chat() => Received("report")
+    public List<string> Feed() => Received("report")
         .SelectMany(r => r["chat"]?.AsArray() ?? new JsonArray())
         .Select(c => $"{c["event"] ?? c["category"]}|{c["sender"]}|{c["text"]}").ToList();
 
@@ -100,14 +100,8 @@ internal sealed class Host : IDisposable
         return peer;
     }
 
-    /// <summary>A chat line from a player's client: nearby lines as "Say", the rest as "ChatMessage".</summary>
-    public void Chat(ZNetPeer peer, Talker.Type type, string text)
-    {
-        var user = new UserInfo { Name = peer.m_playerName, UserId = peer.m_socket.GetHostName() };
-        ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid, type == Talker.Type.Normal
-            ? ZRoutedRpc.Pack(peer.m_uid, ZDOID.None, "Say", (int)type, user, text)
-            : ZRoutedRpc.Pack(peer.m_uid, ZDOID.None, "ChatMessage", new Vector3(1, 2, 3), (int)type, user, text));
-    }
+    public void Chat(ZNetPeer peer, Talker.Type type, string text) =>
+        ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid, ZRoutedRpc.PackChat(peer, type, text));
 
     public void Die(ZNetPeer peer) =>
         ZRoutedRpc.instance.RPC_RoutedRPC(peer.m_uid, ZRoutedRpc.Pack(peer.m_uid, peer.m_characterID, "OnDeath"));

@@ -21,7 +21,7 @@ public class JobTests
         var ann = host.Join("Ann", "Steam_76561198000000001");
         host.Run(2.5f);
         host.Chat(ann, Talker.Type.Normal, "hello there");
-        host.Until(() => host.Chat().Contains("nearby|Ann|hello there"), "the line in a report");
+        host.Until(() => host.Feed().Contains("nearby|Ann|hello there"), "the line in a report");
     }
 
     [Fact]
@@ -80,7 +80,7 @@ public class JobTests
 
         var (chat, at) = host.ReceivedAt("report")[1];
         Assert.InRange(at - said, 3f, 5f);
-        Assert.Equal(new[] { "shout|Ann|anyone at the portal?", "nearby|Ann|over here" }, host.Chat().Skip(1));
+        Assert.Equal(new[] { "shout|Ann|anyone at the portal?", "nearby|Ann|over here" }, host.Feed().Skip(1));
         Assert.Equal("Steam_76561198000000001", (string)chat["chat"][0]["userId"]);
     }
 
@@ -93,8 +93,8 @@ public class JobTests
         host.Die(bob);
         ZNet.instance.m_peers.Remove(bob);
 
-        host.Until(() => host.Chat().Count == 3, "three events");
-        Assert.Equal(new[] { "join|Bob|Bob joined the server", "death|Bob|Bob died", "leave|Bob|Bob left the server" }, host.Chat());
+        host.Until(() => host.Feed().Count == 3, "three events");
+        Assert.Equal(new[] { "join|Bob|Bob joined the server", "death|Bob|Bob died", "leave|Bob|Bob left the server" }, host.Feed());
         Assert.Equal("Bob_abcd1234", (string)host.Received("report").Last()["chat"][0]["userId"]);
     }
 
@@ -158,6 +158,6 @@ public class JobTests
         Assert.Equal(2, shown.Where(s => s.Text == "ShowMessage: Restart in 5 minutes").Select(s => s.Peer).Distinct().Count());
         Assert.Equal(new[] { bob.m_uid }, shown.Where(s => s.Text == "ShowMessage: hi Bob").Select(s => s.Peer).Distinct());
 
-        host.Until(() => host.Chat().Contains("kick|Ann|Ann was kicked") && host.Chat().Contains("ban|Bob|Bob was banned"), "the kick and ban in a report");
+        host.Until(() => host.Feed().Contains("kick|Ann|Ann was kicked") && host.Feed().Contains("ban|Bob|Bob was banned"), "the kick and ban in a report");
     }
 }

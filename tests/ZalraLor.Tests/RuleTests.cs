@@ -89,7 +89,7 @@ public class RuleTests
         host.Chat(ann, Talker.Type.Normal, new string('a', 600));
         host.Until(() => host.Received("report").Count == 2, "the chat");
 
-        Assert.Equal(new[] { "nearby|Ann|what the fuck", "nearby|Ann|" + new string('a', 500) }, host.Chat().Skip(1));
+        Assert.Equal(new[] { "nearby|Ann|what the fuck", "nearby|Ann|" + new string('a', 500) }, host.Feed().Skip(1));
     }
 
     [Fact]
@@ -101,8 +101,8 @@ public class RuleTests
             host.Run(21);
             host.Chat(ann, Talker.Type.Normal, "nearby line");
             host.Chat(ann, Talker.Type.Shout, "shouted line");
-            host.Until(() => host.Chat().Contains("shout|Ann|shouted line"), "the shout");
-            Assert.DoesNotContain("nearby|Ann|nearby line", host.Chat());
+            host.Until(() => host.Feed().Contains("shout|Ann|shouted line"), "the shout");
+            Assert.DoesNotContain("nearby|Ann|nearby line", host.Feed());
         }
 
         using (var host = new Host("Key = fgs_rk_test\nSendChat = false"))
@@ -111,7 +111,7 @@ public class RuleTests
             host.Run(21);
             host.Chat(ann, Talker.Type.Shout, "shouted line");
             host.Run(5);
-            Assert.Equal(new[] { "join|Ann|Ann joined the server" }, host.Chat());
+            Assert.Equal(new[] { "join|Ann|Ann joined the server" }, host.Feed());
         }
     }
 
