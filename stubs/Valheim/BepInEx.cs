@@ -37,7 +37,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 }
 
@@ -115,16 +114,16 @@ namespace BepInEx.Logging
     /// <summary>Prints each line with its level and the plug-in's name, as BepInEx's console does.</summary>
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
 
-        public string SourceName { get; }
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{sourceName}] {data}");
 
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
-
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{sourceName}] {data}");
     }
 }
 
@@ -145,7 +144,7 @@ namespace BepInEx.Bootstrap
         /// gameFolder/BepInEx/config/GUID.cfg and its Logger, lists it in PluginInfos and calls
         /// its Awake once. A new Load is a new start: the plug-ins of the last one stop.
         /// </summary>
-        public static List<BaseUnityPlugin> Load(Assembly assembly, string gameFolder)
+        public static void Load(Assembly assembly, string gameFolder)
         {
             Running.Clear();
             PluginInfos.Clear();
@@ -157,11 +156,10 @@ namespace BepInEx.Bootstrap
                 var plugin = (BaseUnityPlugin)Activator.CreateInstance(type);
                 plugin.Config = new ConfigFile(Path.Combine(gameFolder, "BepInEx", "config", metadata.GUID + ".cfg"));
                 plugin.Logger = new ManualLogSource(metadata.Name);
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = plugin };
+                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
                 Method(type, "Awake")?.Invoke(plugin, null);
                 Running.Add((plugin, Method(type, "Update")));
             }
-            return Running.Select(r => r.Plugin).ToList();
         }
 
         /// <summary>One frame: the clock moves to now, then every plug-in's Update runs.</summary>
