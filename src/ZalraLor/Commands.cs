@@ -355,7 +355,7 @@ namespace ZalraLor
             {
                 Peer = peer,
                 Text = text,
-                Until = now + HoldSeconds - 4f,
+                Until = now + HoldSeconds,
                 Next = now + RepeatEverySeconds
             });
         }

@@ -874,8 +874,8 @@ namespace ZalraLor
                 body["mods"] = ModList();
             }
 
-            // Sent once, and again only when the list changes: CaltaRo keeps
-            // the last one it has.
+            // Sent once, and again only when the list changes or its report failed: CaltaRo
+            // keeps the last one it has.
             var bans = ZNet.instance.Banned;
             // Compared as one joined string. lastBansSent starts null, so the first full report
             // sends the list even when it is empty.
@@ -965,6 +965,9 @@ namespace ZalraLor
                     // The mods, settings and modifiers went with a failed report, so the next full
                     // report carries them again instead of waiting ten minutes.
                     if (retry && body.ContainsKey("mods")) resendFullDetails = true;
+                    // The same goes for the ban list: forgetting the one sent makes the next full
+                    // report carry it again.
+                    if (retry && body.ContainsKey("bans")) lastBansSent = null;
 
                     // Read by Update on the game's thread, which then starts the backoff from that
                     // frame.

@@ -166,6 +166,7 @@ public class RuleTests
         host.Until(() => host.Received("report").Count == 5, "the refused chat and the next full report");
         Assert.Equal("lost line", (string)host.Received("report")[3]["chat"][0]["text"]);
         Assert.NotNull(host.Received("report")[4]["mods"]);
+        Assert.Equal("[]", host.Received("report")[4]["bans"]?.ToJsonString());
         Assert.Empty(host.Received("report")[4]["chat"].AsArray());
     }
 
