@@ -142,7 +142,8 @@ public class RuleTests
     [Fact]
     public void RateLimitsAndServerErrorsKeepChatAndBackOffWhileOtherRefusalsDropIt()
     {
-        using var host = new Host();
+        // A long report cycle, so a slow first send can't bring the full report in among the retries.
+        using var host = new Host("Key = fgs_rk_test\nReportEverySeconds = 60");
         var ann = host.Join("Ann", "Steam_76561198000000001");
         int answered = 0;
         host.Reply = (path, body) => ++answered switch
