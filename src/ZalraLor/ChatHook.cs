@@ -41,7 +41,7 @@ internal static class ChatHook
         {
             // Peek the method hash without disturbing the reader position.
             int start = pkg.GetPos();
-            int b;
+            int methodHash;
             try
             {
                 // Skip the fields that precede the method hash in the routed header.
@@ -49,7 +49,7 @@ internal static class ChatHook
                 pkg.ReadLong();
                 pkg.ReadLong();
                 pkg.ReadZDOID();
-                b = pkg.ReadInt();
+                methodHash = pkg.ReadInt();
             }
             finally
             {
@@ -59,7 +59,7 @@ internal static class ChatHook
             }
 
             // All other routed methods leave here without any further parsing.
-            if (b != ChatMessageHash && b != SayHash && b != OnDeathHash)
+            if (methodHash != ChatMessageHash && methodHash != SayHash && methodHash != OnDeathHash)
             {
                 return;
             }
@@ -70,12 +70,12 @@ internal static class ChatHook
             // never advanced.
             data.Deserialize(new ZPackage(pkg.GetArray()));
 
-            if (b == OnDeathHash)
+            if (methodHash == OnDeathHash)
             {
                 Plugin.Instance.OnDeath(data.m_senderPeerID, data.m_targetZDO);
             } else {
                 ZPackage parameters = data.m_parameters;
-                if (b == ChatMessageHash)
+                if (methodHash == ChatMessageHash)
                 {
                     // Only "ChatMessage" carries a leading Vector3, which must be consumed before
                     // the type.

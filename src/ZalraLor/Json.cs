@@ -46,11 +46,11 @@ namespace ZalraLor
                     }
                     sb.Append('}'); return;
                 case IEnumerable list:
-                    sb.Append('['); bool f = true;
+                    sb.Append('['); bool firstItem = true;
                     foreach (object o in list)
                     {
-                        if (!f) sb.Append(',');
-                        f = false;
+                        if (!firstItem) sb.Append(',');
+                        firstItem = false;
                         Append(sb, o);
                     }
                     sb.Append(']'); return;
