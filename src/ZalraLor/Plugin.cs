@@ -728,7 +728,7 @@ namespace ZalraLor
         // The level of each slider, the switches that are on, and the preset.
         private static Dictionary<string, object> WorldModifiers(Dictionary<string, string> present)
         {
-            var slider = new Dictionary<string, object>();
+            var modifiers = new Dictionary<string, object>();
             bool custom = false;
 
             foreach (var (category, levels) in Sliders)
@@ -765,13 +765,13 @@ namespace ZalraLor
 
                     custom = true;
                 }
-                slider[category] = level;
+                modifiers[category] = level;
             }
 
             // A switch is on when its key is present.
             var switches = Switches.Where(sw => present.ContainsKey(sw.Key))
                 .Select(sw => (object)sw.Name).ToList();
-            slider["switches"] = switches;
+            modifiers["switches"] = switches;
             if (switches.Count > 0) custom = true;
 
             // A preset's name where the world has a plain one; otherwise Custom when
@@ -779,11 +779,11 @@ namespace ZalraLor
             present.TryGetValue("preset", out string preset);
             // A preset containing ':' or '_' isn't used as a name.
             if (!string.IsNullOrEmpty(preset) && !preset.Contains(":") && !preset.Contains("_"))
-                slider["preset"] = Title(preset);
+                modifiers["preset"] = Title(preset);
             else
-                slider["preset"] = custom ? "Custom" : "Normal";
+                modifiers["preset"] = custom ? "Custom" : "Normal";
 
-            return slider;
+            return modifiers;
         }
 
         private static string KeyName(string keyAndValue)
@@ -948,7 +948,7 @@ namespace ZalraLor
                             int nth = Interlocked.Increment(ref failuresInARow);
                             // This logs the 1st, 21st, 41st… failure in a row. The count resets on
                             // the first success.
-                            if (nth % 20 == 1) log.LogWarning($"CaltaRo refused the report ({(int)res.StatusCode}): {Trim(raw)}");
+                            if (nth % 20 == 1) log.LogWarning($"CaltaRo refused the report ({status}): {Shorten(raw)}");
                         }
                     }
                 }
@@ -1077,7 +1077,7 @@ namespace ZalraLor
             }
         }
 
-        private static string Trim(string s)
+        private static string Shorten(string s)
         {
             // Cut to 200 characters for the log.
             return s == null ? "" : (s.Length > 200 ? s.Substring(0, 200) : s);
