@@ -115,8 +115,7 @@ namespace ZalraLor
             var map = reply as Dictionary<string, object>;
             // The parser gives every JSON number as a double, so any other type means the field is
             // absent or malformed.
-            if (map == null || !map.TryGetValue("pollSeconds", out object v) || !(v is double)) return;
-            double p = (double)v;
+            if (map == null || !map.TryGetValue("pollSeconds", out object v) || !(v is double p)) return;
             // Values outside 1 to 60 seconds are ignored, and the previous pace stays.
             if (p >= 1 && p <= 60) pollSeconds = (float)p;
         }
@@ -231,19 +230,19 @@ namespace ZalraLor
                 // retried.
                 Remember(id);
 
-                bool done;
+                bool ok;
                 string message;
                 // An exception becomes a failed result carrying its innermost message, so one bad
                 // command does not stop the rest.
-                try { done = Do(cmd, out message); }
-                catch (Exception e) { done = false; message = e.GetBaseException().Message; }
+                try { ok = Do(cmd, out message); }
+                catch (Exception e) { ok = false; message = e.GetBaseException().Message; }
                 log.LogInfo("Command " + Str(cmd, "op") + " " + id + ": " + message);
 
                 lock (Gate)
                 {
                     Results.Add(new Dictionary<string, object>
                     {
-                        { "id", id }, { "ok", done }, { "message", message },
+                        { "id", id }, { "ok", ok }, { "message", message },
                     });
                 }
             }
